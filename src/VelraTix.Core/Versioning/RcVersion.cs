@@ -11,13 +11,13 @@ public sealed class RcVersion : IComparable<RcVersion>
     // MAJOR.MINOR[.BUILD[.REVISION]]-rc[.]N, optionally followed by +metadata, which is ignored.
     private static readonly Regex Pattern = new(@"^(\d+\.\d+(?:\.\d+){0,2})-rc\.?(\d+)(?:\+.*)?$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
-    public Version Numeric { get; }
-    public int Candidate { get; }
+    private readonly Version numeric;
+    private readonly int candidate;
 
     private RcVersion(Version numeric, int candidate)
     {
-        Numeric = numeric;
-        Candidate = candidate;
+        this.numeric = numeric;
+        this.candidate = candidate;
     }
 
     /// <summary>
@@ -28,13 +28,13 @@ public sealed class RcVersion : IComparable<RcVersion>
         version = null;
         var match = Pattern.Match(text?.Trim() ?? string.Empty);
         if (!match.Success
-            || !Version.TryParse(match.Groups[1].Value, out var numeric)
-            || !int.TryParse(match.Groups[2].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var candidate))
+            || !Version.TryParse(match.Groups[1].Value, out var parsedNumeric)
+            || !int.TryParse(match.Groups[2].Value, NumberStyles.None, CultureInfo.InvariantCulture, out var parsedCandidate))
         {
             return false;
         }
 
-        version = new RcVersion(numeric, candidate);
+        version = new RcVersion(parsedNumeric, parsedCandidate);
         return true;
     }
 
@@ -45,9 +45,9 @@ public sealed class RcVersion : IComparable<RcVersion>
             return 1;
         }
 
-        var numeric = Numeric.CompareTo(other.Numeric);
-        return numeric != 0 ? numeric : Candidate.CompareTo(other.Candidate);
+        var byNumeric = numeric.CompareTo(other.numeric);
+        return byNumeric != 0 ? byNumeric : candidate.CompareTo(other.candidate);
     }
 
-    public override string ToString() => $"{Numeric}-rc.{Candidate}";
+    public override string ToString() => $"{numeric}-rc.{candidate}";
 }
