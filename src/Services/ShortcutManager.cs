@@ -25,13 +25,14 @@ internal class ShortcutManager : IShortcutManager
     /// </summary>
     public void CreateShortcuts()
     {
-        var common = service.Common;
-        CreateShortcut(Environment.SpecialFolder.DesktopDirectory, string.Empty, common);
-        CreateShortcut(Environment.SpecialFolder.StartMenu, Path.Combine("Programs", "Joy"), common);
-        CreateShortcut(Environment.SpecialFolder.ApplicationData, Path.Combine("Microsoft", "Internet Explorer", "Quick Launch", "User Pinned", "TaskBar"), common);
+        // Common resolves the install folder anew on every read, so the link's values are read once for all three.
+        var link = (Name: service.Platform + ".lnk", Target: service.ExecutablePath, WorkingDirectory: service.Common, Icon: service.DisplayIcon);
+        CreateShortcut(Environment.SpecialFolder.DesktopDirectory, string.Empty, link);
+        CreateShortcut(Environment.SpecialFolder.StartMenu, Path.Combine("Programs", "Joy"), link);
+        CreateShortcut(Environment.SpecialFolder.ApplicationData, Path.Combine("Microsoft", "Internet Explorer", "Quick Launch", "User Pinned", "TaskBar"), link);
     }
 
-    private void CreateShortcut(Environment.SpecialFolder root, string subfolder, string common)
+    private void CreateShortcut(Environment.SpecialFolder root, string subfolder, (string Name, string Target, string WorkingDirectory, string Icon) link)
     {
         var rootPath = Environment.GetFolderPath(root);
         if (string.IsNullOrEmpty(rootPath))
@@ -42,8 +43,8 @@ internal class ShortcutManager : IShortcutManager
 
         var folder = Path.Combine(rootPath, subfolder);
         Directory.CreateDirectory(folder);
-        var linkFile = Path.Combine(folder, service.Platform + ".lnk");
-        ShellLink.Create(linkFile, service.ExecutablePath, common, service.DisplayIcon);
+        var linkFile = Path.Combine(folder, link.Name);
+        ShellLink.Create(linkFile, link.Target, link.WorkingDirectory, link.Icon);
         logger.LogInformation("[{ClassName}::{MethodName}] Created shortcut {LinkFile}", nameof(ShortcutManager), nameof(CreateShortcut), linkFile);
     }
 }
