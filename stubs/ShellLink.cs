@@ -11,14 +11,17 @@ public enum LinkResolution
 }
 
 /// <summary>The item a link points at.</summary>
-public class ShellItem
+public class ShellItem : IDisposable
 {
     public ShellItem(string fileSystemPath) => FileSystemPath = fileSystemPath;
 
     public string FileSystemPath { get; }
+
+    /// <summary>Nothing to release: no shell object stands behind a text file.</summary>
+    public void Dispose() { }
 }
 
-public class ShellLink
+public class ShellLink : IDisposable
 {
     private readonly Dictionary<string, string> values;
 
@@ -32,6 +35,9 @@ public class ShellLink
     }
 
     public ShellItem Target => new(values.GetValueOrDefault("Target", string.Empty));
+
+    /// <summary>Nothing to release: the link file was read whole.</summary>
+    public void Dispose() { }
 
     /// <summary>Writes a link file that points at <paramref name="target"/>.</summary>
     public static void Create(string linkFile, string target, string workingDirectory, string iconLocation) =>

@@ -327,8 +327,9 @@ internal class ConfigurationService : IConfigurationService
         {
             // NoUI with a zero timeout keeps resolution from showing dialogs or waiting on a moved
             // target.
-            var shellLink = new ShellLink(shortcutPath, LinkResolution.NoUI, HWND.NULL, TimeSpan.Zero);
-            var targetPath = shellLink.Target.FileSystemPath;
+            using var shellLink = new ShellLink(shortcutPath, LinkResolution.NoUI, HWND.NULL, TimeSpan.Zero);
+            using var target = shellLink.Target;
+            var targetPath = target.FileSystemPath;
 
             // Shortcuts with no file-system target, such as shell items, fall through to false.
             if (!string.IsNullOrEmpty(targetPath))
