@@ -188,6 +188,11 @@ internal class AutoUpdater : IAutoUpdater
             }
             // For InvalidDataException reset - we don't have an archive anymore so no JCA contents to read
             ExtractAndRestartJoyConnect(file_path, executableDirectory);
+            if (service.Platform != "JoyConnectUniversal")
+            {
+                RemoveHkcuJoyConnectUninstallEntries();
+                WriteJcaVersion(service.UpdateInformationalVersion ?? service.UpdateVersion?.ToString() ?? string.Empty);
+            }
         }
         catch (Exception ex)
         {
