@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Text.RegularExpressions;
 using AutoUpdater.Interfaces;
 using Microsoft.Extensions.Configuration;
@@ -293,7 +294,7 @@ internal class AutoUpdater : IAutoUpdater
 
             // Read JCA contents (JCA is just a zip file)
             using (var fileStream = File.OpenRead(jcaFilePath))
-            using (var archive = new global::System.IO.Compression.ZipArchive(fileStream, global::System.IO.Compression.ZipArchiveMode.Read))
+            using (var archive = new ZipArchive(fileStream, ZipArchiveMode.Read))
             {
                 foreach (var entry in archive.Entries)
                 {
@@ -580,7 +581,7 @@ internal class AutoUpdater : IAutoUpdater
         KillProcess();
         toast.ShowUnpacking();
         using (FileStream fileStream = File.OpenRead(file_path))
-        using (global::System.IO.Compression.ZipArchive archive = new(fileStream))
+        using (ZipArchive archive = new(fileStream))
         {
             archive.ExtractToDirectory(directory_path, true);
         }
