@@ -36,7 +36,7 @@ internal class AutoUpdater : IAutoUpdater
     /// <param name="logger">Serilog logging service configured through the AutoUpdater.json</param>
     /// <param name="configuration">IConfiguration instance setup through the AutoUpdater.json</param>
     /// <param name="factory">The HttpClientFactory used to create a HttpClient that is registered with the Dependency Injection</param>
-    /// <param name="manager">The IShortcutManagerService that creates both shortcuts on the users desktop and in the taskbar pinning</param>
+    /// <param name="manager">The IShortcutManager that creates both shortcuts on the users desktop and in the taskbar pinning</param>
     /// <param name="service">The IConfigurationService that contains the primary information about the application to be opdated and the update-version.</param>
     /// <param name="rollbar">The Rollbar Client with a preloaded configuration that allows for capturing Exceptions and logging to Rollbar</param>
     /// <param name="telemetry">The TelemetryService that sends update diagnostics</param>
@@ -53,7 +53,7 @@ internal class AutoUpdater : IAutoUpdater
         this.telemetry = telemetry;
         this.dbRepair = dbRepair;
         this.toast = toast;
-        safeHttp = new SafeHttpHandler(null, 3, default(TimeSpan?));
+        safeHttp = new SafeHttpHandler(null, 3, null);
         KillPreviousProcess();
     }
 
