@@ -25,12 +25,10 @@ internal class ConfigurationService : IConfigurationService
     {
         get
         {
-            var processModule = Process.GetCurrentProcess().MainModule;
-            var processPath = processModule?.FileName;
+            var processPath = Process.GetCurrentProcess().MainModule?.FileName;
             // Falls back to the app base directory when the main module or its file name is
             // unavailable.
-            var directory = Path.GetDirectoryName(processPath) ?? AppContext.BaseDirectory;
-            return directory;
+            return Path.GetDirectoryName(processPath) ?? AppContext.BaseDirectory;
         }
     }
 
